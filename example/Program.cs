@@ -25,7 +25,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter.Example
         private const int WaitInMilliseconds = 10000;
 
         /// <summary>
-        /// Loads the plugin, hands it its policy and the other plugins' policies, writes the override if one is given,
+        /// Loads the plugin, hands it its policy, starts it, hands out the other plugins' policies, writes the override if one is given,
         /// raises a power suspend and stops the plugin
         /// </summary>
         public static int Main(string[] args)
@@ -42,8 +42,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter.Example
             {
                 agent.Plugins[policy.PluginId] = new object();
             }
-            var inventory = new InventoryPlugin();
-            agent.Plugins[PluginLookup.SaInventory.Guid] = inventory;
+            agent.Plugins[PluginLookup.SaInventory.Guid] = new InventoryPlugin();
 
             var plugin = new PolicyFilterPlugin(agent);
             var reloaded = new AutoResetEvent(false);
@@ -52,25 +51,21 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter.Example
                 HandOutPolicies(plugin, policies);
                 reloaded.Set();
             });
-            plugin.Start();
-            PrintInfo(plugin);
-
             PluginPolicy ownPolicy = policies.Find(r => r.PluginId.Equals(PluginLookup.SaPolicyFilter.Guid, StringComparison.OrdinalIgnoreCase));
             if (ownPolicy != null)
             {
                 Console.WriteLine($"IsValid: {plugin.IsValid(ownPolicy)}");
                 plugin.OnSetPolicies(ownPolicy, false);
-                if (!inventory.Received.WaitOne(WaitInMilliseconds))
-                {
-                    Console.WriteLine("Inventory plugin: no notification");
-                }
             }
+            plugin.Start();
+            PrintInfo(plugin);
 
             HandOutPolicies(plugin, policies);
 
             if (args.Length > 1)
             {
                 int value = int.Parse(args[1]);
+                reloaded.Reset();
                 WriteOverride(RegPathAgentParam, value);
                 Console.WriteLine(reloaded.WaitOne(WaitInMilliseconds)
                     ? $"Policy reload: data collection state is now {(DataCollectionState)value}"
@@ -119,13 +114,10 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter.Example
 
         private sealed class InventoryPlugin : IReceivesInventoryNotification
         {
-            public AutoResetEvent Received { get; } = new AutoResetEvent(false);
-
             public void OnInventoryNotification(string senderPluginId, InventoryNotification notification)
             {
                 var policy = notification.NotificationPayload as PluginPolicy;
                 Console.WriteLine($"Inventory plugin: {notification.type} from {senderPluginId}, iteration {policy?.PolicyIteration}: {policy?.Policy}");
-                Received.Set();
             }
         }
     }

@@ -84,7 +84,7 @@ namespace Torritix.Genoa.Agent.Plugin.Common
         protected abstract void OnPluginStopping();
 
         /// <summary>
-        /// Starts the worker thread, and returns once OnPluginStarting has run
+        /// Starts the worker thread, and returns once OnPluginStarting and the first OnPluginProcess have run
         /// </summary>
         public void Start()
         {
@@ -110,13 +110,13 @@ namespace Torritix.Genoa.Agent.Plugin.Common
         private void Run(ManualResetEvent started)
         {
             OnPluginStarting();
+            OnPluginProcess();
             started.Set();
             WaitHandle[] handles = { _stopEvent, WakeUpEvent };
-            do
+            while (WaitHandle.WaitAny(handles, ThreadSleepTime) != 0)
             {
                 OnPluginProcess();
             }
-            while (WaitHandle.WaitAny(handles, ThreadSleepTime) != 0);
             OnPluginStopping();
         }
     }

@@ -95,7 +95,7 @@ public sealed class PolicyFilterPluginTests : IDisposable, IReceivesInventoryNot
         PluginPolicy older = Policy(PluginLookup.SaPolicyFilter.Guid, "{}", 3);
         foreach (PluginPolicy policy in new[] { newer, invalid, older })
         {
-            // A plugin for each policy, as after a restart of the agent: the first process runs before Stop returns.
+            // A plugin for each policy, as after a restart of the agent: its first process runs before Start returns.
             PolicyFilterPlugin plugin = NewPlugin();
             Assert.Equal(policy != invalid, plugin.IsValid(policy));
             plugin.OnSetPolicies(policy, false);
