@@ -19,9 +19,9 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
         private readonly string _regkey_serviceParamsPath;
         private readonly string _regValue_policyOverrideData = "RegValue";
         private readonly string _regValue_policyOverrideEntropy = "ReValue";
-        private readonly IDPAPIManager DPAPIManager;
+        private readonly IDPAPIManager _dpapiManager;
         private readonly string keyPath;
-        private readonly IRegistryManager RegistryManager;
+        private readonly IRegistryManager _registryManager;
         private readonly RegistryMonitor registryMonitor;
         private readonly object _syncObject = new object();
         private ILog _log => _logCtx();
@@ -48,8 +48,8 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
             _logCtx = logCtx;
             _log?.Info($"Registry service parameters path is {_regkey_serviceParamsPath}");
 
-            RegistryManager = registryManager;
-            DPAPIManager = dpapiManager;
+            _registryManager = registryManager;
+            _dpapiManager = dpapiManager;
 
             // Monitor the policy override key for changes so we can raise an event.
             keyPath = Path.Combine(_regkey_serviceParamsPath, _regkey_policyOverride);
@@ -108,8 +108,8 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
             }
 
 
-            int tempValue = -1;
-            if (InternalGetTelemetryControlSetting(ref tempValue) && !_waitingOnDelete)
+            int telemetryControlValue = -1;
+            if (InternalGetTelemetryControlSetting(ref telemetryControlValue) && !_waitingOnDelete)
             {
                 _log?.Info($"{nameof(OnRegistryValuesChanged)} - Detected registry event {code} raising event");
                 _waitingOnDelete = true;
@@ -136,50 +136,49 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
         {
             lock (_syncObject)
             {
-                bool myRetVal = true;
+                bool retVal = true;
                 _log?.Debug($"InternalGetTelemetryControlSetting - Start");
 
                 //Retrieve encrypted values
-                var valueBase64String = string.Empty;
-                if (RegistryManager.FetchRegistrySetting(keyPath, _regValue_policyOverrideEntropy, ref valueBase64String, string.Empty) == false)
+                var entropyBase64String = string.Empty;
+                if (_registryManager.FetchRegistrySetting(keyPath, _regValue_policyOverrideEntropy, ref entropyBase64String, string.Empty) == false)
                 {
                     _log?.Trace($"{nameof(InternalGetTelemetryControlSetting)} -{_regkey_policyOverride} {_regValue_policyOverrideEntropy} does not exist.");
-                    myRetVal = false;
+                    retVal = false;
                 }
 
-                var myDataBase64String = string.Empty;
-                if (RegistryManager.FetchRegistrySetting(keyPath, _regValue_policyOverrideData, ref myDataBase64String, string.Empty) == false)
+                var dataBase64String = string.Empty;
+                if (_registryManager.FetchRegistrySetting(keyPath, _regValue_policyOverrideData, ref dataBase64String, string.Empty) == false)
                 {
                     _log?.Trace($"{nameof(InternalGetTelemetryControlSetting)} -{_regkey_policyOverride} {_regValue_policyOverrideData} does not exist.");
-                    myRetVal = false;
+                    retVal = false;
                 }
 
                 //Fetch values
-                if (myRetVal)
+                if (retVal)
                 {
-                    using (var entropy = new SecureByteArray(Convert.FromBase64String(valueBase64String)))
-                    using (var encryptedbase64Data = new SecureByteArray(Convert.FromBase64String(myDataBase64String)))
+                    using (var entropy = new SecureByteArray(Convert.FromBase64String(entropyBase64String)))
+                    using (var encryptedData = new SecureByteArray(Convert.FromBase64String(dataBase64String)))
                     {
                         try
                         {
-                            byte[] tempVal = DPAPIManager.DecryptDataUsingEntropy(encryptedbase64Data, entropy, _log)
+                            byte[] decryptedBytes = _dpapiManager.DecryptDataUsingEntropy(encryptedData, entropy, _log)
                                 .ToDecryptedBytes(DataProtectionScope.LocalMachine).Data;
-                            Int32 myValue = BitConverter.ToInt32(tempVal, 0);
-                            telemetryIsEnabled = myValue;
+                            telemetryIsEnabled = BitConverter.ToInt32(decryptedBytes, 0);
 
-                            return myRetVal;
+                            return retVal;
                         }
                         catch (Exception exception)
                         {
                             _log?.Error($"InternalGetTelemetryControlSetting: Unable to decrypt data - {exception.Message}");
                             _log?.Trace($"InternalGetTelemetryControlSetting: Stack Trace: {exception.StackTrace}");
-                            myRetVal = false;
+                            retVal = false;
                         }
                     }
                 }
 
-                _log?.Debug($"{nameof(InternalGetTelemetryControlSetting)} - Exiting retVal = {myRetVal}");
-                return myRetVal;
+                _log?.Debug($"{nameof(InternalGetTelemetryControlSetting)} - Exiting retVal = {retVal}");
+                return retVal;
             }
         }
 
@@ -199,17 +198,17 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
             {
                 _log?.Debug($"GetTelemetryControlSetting - Start");
 
-                bool myRetVal = InternalGetTelemetryControlSetting(ref telemetryIsEnabled);
+                bool retVal = InternalGetTelemetryControlSetting(ref telemetryIsEnabled);
 
-                if (myRetVal)
+                if (retVal)
                 {
                     //Once retrieved delete
                     DeleteTelemetryControlSettings();
                 }
 
-                _log?.Debug($"{nameof(GetTelemetryControlSetting)} - Exiting retVal = {myRetVal}");
+                _log?.Debug($"{nameof(GetTelemetryControlSetting)} - Exiting retVal = {retVal}");
 
-                return myRetVal;
+                return retVal;
             }
         }
 
@@ -224,12 +223,12 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
 
                 registryMonitor.Stop();
 
-                if (RegistryManager.DeleteRegistryValue(keyPath, _regValue_policyOverrideEntropy) == false)
+                if (_registryManager.DeleteRegistryValue(keyPath, _regValue_policyOverrideEntropy) == false)
                 {
                     _log?.Error($"Failed to remove {_regkey_policyOverride} {_regValue_policyOverrideEntropy}!");
                 }
 
-                if (RegistryManager.DeleteRegistryValue(keyPath, _regValue_policyOverrideData) == false)
+                if (_registryManager.DeleteRegistryValue(keyPath, _regValue_policyOverrideData) == false)
                 {
                     _log?.Error($"Failed to remove {_regkey_policyOverride} {_regValue_policyOverrideData}!");
                 }
@@ -256,7 +255,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                     catch (Exception e)
                     {
                         _log?.Error($"Dispose - Error while disposing: {e.Message}");
-                        _log?.Trace($"{e.ToString()}");
+                        _log?.Trace(e.ToString());
                     }
                 }
 
