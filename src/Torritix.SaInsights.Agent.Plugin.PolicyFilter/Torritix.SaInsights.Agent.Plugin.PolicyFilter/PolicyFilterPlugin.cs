@@ -70,12 +70,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                 FileVersionInfo version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                 _pluginFileVersion = version.FileVersion;
 
-                registryManager = new RegistryManager(
-                    new Func<ILog>(() =>
-                    {
-                        return Log;
-                    })
-                );
+                registryManager = new RegistryManager(() => Log);
 
                 dpapiManager = new DPAPIManager();
 
@@ -209,7 +204,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
 
             try
             {
-                _notifier = new InventoryNotifier(Agent, GetAgentPluginInfo(), "{A1A53ACA-CE89-4567-B6B2-1CA0CF3F537A}", () => Log);
+                _notifier = new InventoryNotifier(Agent, GetAgentPluginInfo(), PluginLookup.SaPolicyFilter.Guid, () => Log);
             }
             catch (Exception ex)
             {
@@ -465,9 +460,8 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
         /// <returns>True if we want to modify the policies otherwise False</returns>
         public bool ModifyPolicies(List<PluginPolicy> policies)
         {
-            bool foundAChange = false;
             Log?.Trace("RegisterForPolicyModifications - Plugin is being notified that policy is being updated");
-            bool operationSucceeded = false;
+            bool policiesChanged = false;
 
             PluginPolicy pluginPolicy = null;
 
@@ -485,8 +479,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded = foundAChange
-                                    | ModifyPolicy(pluginPolicy, "Enabled", false)
+                                policiesChanged = ModifyPolicy(pluginPolicy, "Enabled", false)
                                     | ModifyPolicy(pluginPolicy, "EnableForegroundApp", false)
                                     | ModifyPolicy(pluginPolicy, "EnableProcess", false)
                                     ;
@@ -510,7 +503,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", false);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", false);
                             }
                         }
                     }
@@ -530,7 +523,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", false);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", false);
                             }
                         }
                     }
@@ -550,7 +543,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", false);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", false);
                             }
                         }
                     }
@@ -572,8 +565,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded = foundAChange
-                                    | ModifyPolicy(pluginPolicy, "Enabled", true)
+                                policiesChanged = ModifyPolicy(pluginPolicy, "Enabled", true)
                                     | ModifyPolicy(pluginPolicy, "EnableForegroundApp", false)
                                     | ModifyPolicy(pluginPolicy, "EnableProcess", false)
                                     ;
@@ -596,7 +588,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", false);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", false);
                             }
                         }
                     }
@@ -616,7 +608,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", true);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", true);
                             }
                         }
                     }
@@ -636,7 +628,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", true);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", true);
                             }
                         }
                     }
@@ -662,7 +654,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                                 | ModifyPolicy(pluginPolicy, "EnableForegroundApp", true)
                                 | ModifyPolicy(pluginPolicy, "EnableProcess", true))
                                 {
-                                    operationSucceeded = true;
+                                    policiesChanged = true;
                                 }
                             }
                         }
@@ -683,7 +675,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", true);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", true);
                             }
                         }
                     }
@@ -703,7 +695,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", true);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", true);
                             }
                         }
                     }
@@ -723,7 +715,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                             }
                             else
                             {
-                                operationSucceeded |= ModifyPolicy(pluginPolicy, "Enabled", true);
+                                policiesChanged |= ModifyPolicy(pluginPolicy, "Enabled", true);
                             }
                         }
                     }
@@ -735,8 +727,8 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                     break;
             }
 
-            Log?.Trace($"{nameof(RegisterForPolicyModifications)} - Policies modified {operationSucceeded}");
-            return operationSucceeded;
+            Log?.Trace($"{nameof(RegisterForPolicyModifications)} - Policies modified {policiesChanged}");
+            return policiesChanged;
         }
 
         /// <summary>
@@ -748,7 +740,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
         /// <returns>Returns true if the policy has been changed otherwise false</returns>
         private bool ModifyPolicy(PluginPolicy pluginPolicy, string key, bool value)
         {
-            bool operationSucceeded = false;
+            bool policyChanged = false;
             try
             {
                 JObject policy = JObject.Parse(pluginPolicy.Policy);
@@ -757,7 +749,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                 {
                     policy[key] = value;
                     pluginPolicy.Policy = policy.ToString();
-                    operationSucceeded = true;
+                    policyChanged = true;
                     Log?.Trace($"{nameof(ModifyPolicy)} - Modified {pluginName} ({pluginPolicy.PluginId}) policy '{key}' to '{value}'.");
                 }
                 else
@@ -770,7 +762,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter
                 Log?.Error($"{nameof(ModifyPolicy)}: Failed to modify policies for {pluginPolicy?.Policy ?? "Unknown"}: {e.Message}");
                 Log?.Trace("ModifyPolicy: Stack Trace: " + e.StackTrace);
             }
-            return operationSucceeded;
+            return policyChanged;
         }
 
         #endregion
