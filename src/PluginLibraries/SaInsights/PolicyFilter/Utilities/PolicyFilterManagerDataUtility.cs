@@ -6,7 +6,7 @@ namespace Torritix.SaInsights.Agent.Plugin.PolicyFilter.Utilities
 {
     public class PolicyFilterManagerDataUtility : BasePluginDataUtility<PolicyFilterManagerData>, IPolicyFilterManagerDataUtility
     {
-        public PolicyFilterManagerDataUtility(IAgent p_agent, ILog p_log) : base(p_agent, p_log) { }
+        public PolicyFilterManagerDataUtility(IAgent agent, ILog log) : base(agent, log) { }
         protected override string PluginCacheIdentifier => "Policy Filter Plugin";
     }
 
